@@ -120,7 +120,7 @@ internal sealed class EntitlementStore {
             if (product == null || !Regex.IsMatch(product, "^(vol[1-9][0-9]*|play)$")) throw new EntitlementException("invalid_response");
             if (!products.Contains(product)) products.Add(product);
         }
-        VerifySignature(payload, signature);
+        VerifySignature(publicKey, payload, signature);
         return new EntitlementSnapshot {
             AccountId = accountId,
             Products = products.ToArray(),
@@ -130,7 +130,7 @@ internal sealed class EntitlementStore {
         };
     }
 
-    private void VerifySignature(string payload, string signature) {
+    internal static void VerifySignature(string publicKey, string payload, string signature) {
         if (string.IsNullOrWhiteSpace(publicKey)) throw new EntitlementException("signature_key_not_configured");
         byte[] publicSpki = Decode(publicKey);
         byte[] rawSignature = Decode(signature);

@@ -6,6 +6,30 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
+internal sealed class PlatformException : Exception {
+    public readonly string Code;
+    public PlatformException(string code) : base(code) { Code = code; }
+}
+
+internal interface IMicrosoftStore {
+    Task<string> GetCollectionsId(string serviceTicket, string accountId);
+}
+
+internal interface ISteamPlatform {
+    Task<SteamAuthTicket> GetAuthTicket();
+}
+
+internal interface ILocalPlatform {
+    string Id { get; }
+    Task<LocalPlatformResult> Check();
+}
+
+internal sealed class DefaultMicrosoftStore : IMicrosoftStore {
+    public Task<string> GetCollectionsId(string serviceTicket, string accountId) {
+        return MicrosoftStoreClient.GetCollectionsId(serviceTicket, accountId);
+    }
+}
+
 internal sealed class LocalPlatformResult {
     public bool Verified;
     public string[] Products;

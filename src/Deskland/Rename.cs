@@ -34,7 +34,7 @@ internal static class Rename
                 if (run != null && run.GetValue(OldName) != null)
                 {
                     run.DeleteValue(OldName, false);
-                    run.SetValue("Deskland", "\"" + System.Windows.Forms.Application.ExecutablePath + "\" --autostart");
+                    run.SetValue(HostContext.RunName, "\"" + System.Windows.Forms.Application.ExecutablePath + "\" --autostart");
                     Log.Write("改名：开机自启的启动项 HabitatWallpaper 换成 Deskland");
                 }
             }

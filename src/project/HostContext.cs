@@ -93,9 +93,9 @@ class HostContext : ApplicationContext
             if (settingsWin != null) settingsWin.Post(Json.Stringify(value));
         };
 
-        exitEvent = new EventWaitHandle(false, EventResetMode.AutoReset, "LanvetorHost_Exit");
-        menuEvent = new EventWaitHandle(false, EventResetMode.AutoReset, "LanvetorHost_Menu");
-        settingsEvent = new EventWaitHandle(false, EventResetMode.AutoReset, "LanvetorHost_Settings");
+        exitEvent = new EventWaitHandle(false, EventResetMode.AutoReset, Program.ExitEventName);
+        menuEvent = new EventWaitHandle(false, EventResetMode.AutoReset, Program.MenuEventName);
+        settingsEvent = new EventWaitHandle(false, EventResetMode.AutoReset, Program.SettingsEventName);
 
         // Ctrl+Alt+H
         bool hotkeyOk = hotkey.Register(HotkeyMods, Keys.H);

@@ -1,0 +1,41 @@
+using System;
+using System.Windows.Forms;
+
+// 接收全局快捷键（WM_HOTKEY）的隐藏窗口。
+internal sealed class HotkeyWindow : NativeWindow, IDisposable
+{
+    private const int WmHotkey = 0x0312;
+    private const int HotkeyId = 1;
+    private bool registered;
+
+    public event EventHandler Pressed;
+
+    public HotkeyWindow()
+    {
+        CreateHandle(new CreateParams { Caption = "Deskland hotkey" });
+    }
+
+    public bool Register(uint modifiers, Keys key)
+    {
+        registered = Native.RegisterHotKey(Handle, HotkeyId, modifiers, (uint)key);
+        return registered;
+    }
+
+    protected override void WndProc(ref Message m)
+    {
+        if (m.Msg == WmHotkey && m.WParam.ToInt32() == HotkeyId)
+        {
+            EventHandler pressed = Pressed;
+            if (pressed != null) pressed(this, EventArgs.Empty);
+            return;
+        }
+        base.WndProc(ref m);
+    }
+
+    public void Dispose()
+    {
+        if (registered) Native.UnregisterHotKey(Handle, HotkeyId);
+        registered = false;
+        DestroyHandle();
+    }
+}
