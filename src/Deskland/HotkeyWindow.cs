@@ -2,7 +2,7 @@ using System;
 using System.Windows.Forms;
 
 // 接收全局快捷键（WM_HOTKEY）的隐藏窗口。
-internal sealed class HotkeyWindow : NativeWindow, IDisposable
+internal sealed class HotkeyWindow : Control
 {
     private const int WmHotkey = 0x0312;
     private const int HotkeyId = 1;
@@ -12,7 +12,7 @@ internal sealed class HotkeyWindow : NativeWindow, IDisposable
 
     public HotkeyWindow()
     {
-        CreateHandle(new CreateParams { Caption = "Deskland hotkey" });
+        CreateHandle();
     }
 
     public bool Register(uint modifiers, Keys key)
@@ -32,10 +32,10 @@ internal sealed class HotkeyWindow : NativeWindow, IDisposable
         base.WndProc(ref m);
     }
 
-    public void Dispose()
+    protected override void Dispose(bool disposing)
     {
-        if (registered) Native.UnregisterHotKey(Handle, HotkeyId);
+        if (registered && IsHandleCreated) Native.UnregisterHotKey(Handle, HotkeyId);
         registered = false;
-        DestroyHandle();
+        base.Dispose(disposing);
     }
 }
