@@ -108,7 +108,11 @@ namespace Microsoft.Web.WebView2.Core
             target.owner.BeginInvoke(new Action(delegate
             {
                 EventHandler<CoreWebView2WebMessageReceivedEventArgs> received = target.WebMessageReceived;
-                if (received != null) received(target, new CoreWebView2WebMessageReceivedEventArgs { Source = target.Source, WebMessageAsJson = message });
+                try
+                {
+                    if (received != null) received(target, new CoreWebView2WebMessageReceivedEventArgs { Source = target.Source, WebMessageAsJson = message });
+                }
+                catch (Exception ex) { Application.OnThreadException(ex); }
             }));
             return true;
         }

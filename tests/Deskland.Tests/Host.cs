@@ -23,6 +23,7 @@ internal sealed class Host : IDisposable
     static Host()
     {
         Console.SetOut(Lines);
+        Application.ThreadException += delegate(object s, ThreadExceptionEventArgs e) { Log.Write("未处理的异常：" + e.Exception); };
         ManualResetEvent ready = new ManualResetEvent(false);
         Control marshal = null;
         Thread thread = new Thread(delegate()
@@ -94,7 +95,7 @@ internal sealed class Host : IDisposable
 
     public static string LastTo(string page, string type)
     {
-        return Lines.Last(page + " <- {\"t\":\"" + type + "\"");
+        return Lines.Last(page + " <- " + (type == null ? "" : "{\"t\":\"" + type + "\""));
     }
 
     public static bool Got(string line) { return Lines.Has(line); }
