@@ -100,6 +100,8 @@ internal sealed class Host : IDisposable
 
     public static bool Got(string line) { return Lines.Has(line); }
 
+    public static void ClearOutput() { Lines.Clear(); }
+
     public static string LogText()
     {
         return File.Exists(Log.FilePath) ? File.ReadAllText(Log.FilePath, Encoding.UTF8) : "";
