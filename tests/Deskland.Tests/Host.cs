@@ -42,11 +42,11 @@ internal sealed class Host : IDisposable
     }
 
     // A fresh data folder and default settings, then HostContext as Program.Main makes it.
-    public Host(bool showSettings = true, Action before = null)
+    public Host(bool showSettings = true, Action before = null, bool fresh = true)
     {
         Do(delegate
         {
-            Reset();
+            if (fresh) Reset();
             if (before != null) before();
             Context = new HostContext(PageDir, showSettings);
             Context.ThreadExit += delegate { Exited = true; };
@@ -113,7 +113,6 @@ internal sealed class Host : IDisposable
         {
             if (!Exited) typeof(HostContext).GetMethod("Exit", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Context, null);
         });
-        Reset();
     }
 
     private sealed class Output : TextWriter
