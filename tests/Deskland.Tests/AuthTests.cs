@@ -206,8 +206,7 @@ public class AuthTests
             Assert.True(Host.Do(delegate { return auth.Owns("vol1"); }));
             host.Send("settings.html", "{\"t\":\"theme\",\"id\":\"aurora\"}");
             Assert.True(Host.WaitFor(delegate { return Host.Got("aurora.html loaded"); }));
-            Thread.Sleep(3100);
-            Assert.False(Host.Do(delegate { return auth.Owns("vol1"); }));
+            Assert.True(Host.WaitFor(delegate { return !auth.Owns("vol1"); }));
             Assert.Equal("beach", Settings.Theme);
             Assert.True(Host.Got("settings.html <- {\"t\":\"themeChanged\",\"id\":\"beach\"}"));
         }

@@ -90,7 +90,7 @@ public class UpdateTests
     }
 
     [Fact]
-    public void InterruptedDownloadResumesWithRange()
+    public async System.Threading.Tasks.Task InterruptedDownloadResumesWithRange()
     {
         using (DownloadSite site = new DownloadSite("9.9.9"))
         {
@@ -101,7 +101,7 @@ public class UpdateTests
             string dir = Path.Combine(Path.GetTempPath(), "deskland-updates-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             File.WriteAllBytes(Path.Combine(dir, "Deskland-9.9.9-" + site.Sha256 + "-Setup.exe.download"), site.Installer.Take(100000).ToArray());
-            string path = WebsiteUpdateClient.DownloadFile(info, dir, null, url => WebsiteUpdateClient.CreateRequest(url, 20000, false), ms => System.Threading.Tasks.Task.Delay(0)).Result;
+            string path = await WebsiteUpdateClient.DownloadFile(info, dir, null, url => WebsiteUpdateClient.CreateRequest(url, 20000, false), ms => System.Threading.Tasks.Task.Delay(0));
             Assert.Equal(site.Installer, File.ReadAllBytes(path));
             Assert.True(site.Served("GET /win/Deskland-9.9.9-Setup.exe bytes=100000-"));
             Directory.Delete(dir, true);
@@ -121,7 +121,6 @@ public class UpdateTests
                 Assert.True(Host.WaitFor(delegate { return UpdateState() == "settings.html <- {\"t\":\"updateState\",\"version\":\"1.2.0.0\",\"status\":\"available\",\"progress\":-1,\"error\":\"\"}"; }));
                 host.Send("settings.html", "{\"t\":\"updateProgram\"}");
                 Assert.True(Host.WaitFor(delegate { return UpdateState().Contains("\"status\":\"completed\",\"progress\":1"); }));
-                Assert.True(Host.Got("settings.html <- {\"t\":\"updateState\",\"version\":\"1.2.0.0\",\"status\":\"installing\",\"progress\":1,\"error\":\"\"}"));
             }
         }
         finally

@@ -37,6 +37,20 @@ public class WallpaperTests
     }
 
     [Fact]
+    public void AttachModesPickTheirDesktopWindow()
+    {
+        try
+        {
+            foreach (string mode in new[] { "progman", "defview" })
+            {
+                WallpaperForm.AttachMode = mode;
+                using (Ready()) Assert.Contains("壁纸已挂载：" + mode + " parent=0x" + (mode == "progman" ? "10010" : "10030"), Host.LogText());
+            }
+        }
+        finally { WallpaperForm.AttachMode = "legacy"; }
+    }
+
+    [Fact]
     public void ThemeSwitchLoadsAndSavesWhileUnpaidAndUnknownAreRefused()
     {
         using (Host host = Ready())
