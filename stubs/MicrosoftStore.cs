@@ -118,10 +118,6 @@ namespace Windows.Services.Store
 
     public struct StorePackageUpdateStatus
     {
-        public string PackageFamilyName;
-        public ulong PackageDownloadSizeInBytes;
-        public ulong PackageBytesDownloaded;
-        public double PackageDownloadProgress;
         public double TotalDownloadProgress;
         public StorePackageUpdateState PackageUpdateState;
     }

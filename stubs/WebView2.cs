@@ -28,7 +28,6 @@ namespace Microsoft.Web.WebView2.Core
 
     public sealed class CoreWebView2WebMessageReceivedEventArgs : EventArgs
     {
-        public string Source { get; internal set; }
         public string WebMessageAsJson { get; internal set; }
     }
 
@@ -90,8 +89,6 @@ namespace Microsoft.Web.WebView2.Core
             }));
         }
 
-        public void Reload() { Navigate(Source); }
-
         public void PostWebMessageAsJson(string webMessageAsJson)
         {
             Console.WriteLine(PageName + " <- " + webMessageAsJson);
@@ -110,7 +107,7 @@ namespace Microsoft.Web.WebView2.Core
                 EventHandler<CoreWebView2WebMessageReceivedEventArgs> received = target.WebMessageReceived;
                 try
                 {
-                    if (received != null) received(target, new CoreWebView2WebMessageReceivedEventArgs { Source = target.Source, WebMessageAsJson = message });
+                    if (received != null) received(target, new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = message });
                 }
                 catch (Exception ex) { Application.OnThreadException(ex); }
             }));
@@ -138,8 +135,6 @@ namespace Microsoft.Web.WebView2.WinForms
     public class WebView2 : Control
     {
         public CoreWebView2 CoreWebView2 { get; private set; }
-
-        public Color DefaultBackgroundColor { get; set; }
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
         {

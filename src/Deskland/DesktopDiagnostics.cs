@@ -26,8 +26,7 @@ internal sealed class DesktopDiagnostics
     {
         text.Append("桌面诊断（").Append(reason).Append("）：期望范围 ")
             .Append(expected.X).Append(',').Append(expected.Y).Append(' ').Append(expected.Width).Append('x').Append(expected.Height);
-        IntPtr progman = Native.FindWindow("Progman", null);
-        Describe("Progman", progman);
+        Describe("Progman", Native.FindWindow("Progman", null));
         Describe("SHELLDLL_DefView", WallpaperForm.FindDefView());
         if (allTopLevel)
         {
