@@ -34,9 +34,7 @@ internal sealed class SettingsForm : Form
     {
         try
         {
-            CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, Path.Combine(Log.DataDir, "WebView2"));
-            await view.EnsureCoreWebView2Async(env);
-            view.CoreWebView2.SetVirtualHostNameToFolderMapping(PageHost, pageDir, CoreWebView2HostResourceAccessKind.Allow);
+            await OpenPageFolder(view, pageDir);
             view.CoreWebView2.WebMessageReceived += delegate(object s, CoreWebView2WebMessageReceivedEventArgs e)
             {
                 host.OnSettingsMessage(e.WebMessageAsJson);
@@ -47,6 +45,14 @@ internal sealed class SettingsForm : Form
         {
             Log.Write("设置页面启动失败：" + ex.Message);
         }
+    }
+
+    // 两个窗口共用 WebView2 数据目录，页面目录都映射到 PageHost。
+    internal static async Task OpenPageFolder(WebView2 view, string pageDir)
+    {
+        CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, Path.Combine(Log.DataDir, "WebView2"));
+        await view.EnsureCoreWebView2Async(env);
+        view.CoreWebView2.SetVirtualHostNameToFolderMapping(PageHost, pageDir, CoreWebView2HostResourceAccessKind.Allow);
     }
 
     public void Post(string json)
