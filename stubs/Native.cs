@@ -25,6 +25,12 @@ internal static class Native
 
     public static bool UnregisterHotKey(IntPtr hWnd, int id) { return hWnd != IntPtr.Zero; }
 
+    // Mono's Bitmap.GetHicon hands out a libgdiplus image as the icon handle.
+    [DllImport("libgdiplus", EntryPoint = "GdipDisposeImage")]
+    private static extern int DisposeImage(IntPtr image);
+
+    public static bool DestroyIcon(IntPtr icon) { return DisposeImage(icon) == 0; }
+
     public static bool WTSQuerySessionInformation(IntPtr hServer, int sessionId, int infoClass, out IntPtr buffer, out int bytesReturned)
     {
         buffer = IntPtr.Zero;

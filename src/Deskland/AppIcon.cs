@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 
 // 托盘图标：还没有图标美术时画一个空白占位图标。
@@ -12,7 +13,15 @@ internal static class AppIcon
                 g.Clear(Color.Transparent);
                 g.DrawRectangle(Pens.Gray, 2, 2, 27, 27);
             }
-            return Icon.FromHandle(bitmap.GetHicon());
+            IntPtr handle = bitmap.GetHicon();
+            try
+            {
+                using (Icon icon = Icon.FromHandle(handle)) return (Icon)icon.Clone();
+            }
+            finally
+            {
+                Native.DestroyIcon(handle);
+            }
         }
     }
 }
