@@ -366,7 +366,13 @@ class HostContext : ApplicationContext
 
     private async void StartWebsiteUpdate()
     {
-        if (updateInstalling || websiteUpdate == null) return;
+        if (updateInstalling) return;
+        if (websiteUpdate == null || websiteUpdate.Url != updateUrl)
+        {
+            Log.Write("打开更新下载地址：" + updateUrl);
+            Process.Start(new ProcessStartInfo { FileName = updateUrl, UseShellExecute = true });
+            return;
+        }
         updateInstalling = true;
         updateStatus = "downloading";
         updateProgress = 0;
