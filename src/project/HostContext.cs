@@ -369,8 +369,8 @@ class HostContext : ApplicationContext
         if (updateInstalling) return;
         if (websiteUpdate == null || websiteUpdate.Url != updateUrl)
         {
-            Log.Write("打开更新下载地址：" + updateUrl);
             Process.Start(new ProcessStartInfo { FileName = updateUrl, UseShellExecute = true });
+            Log.Write("打开更新下载地址：" + updateUrl);
             return;
         }
         updateInstalling = true;

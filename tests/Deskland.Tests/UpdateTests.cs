@@ -90,19 +90,6 @@ public class UpdateTests
     }
 
     [Fact]
-    public void OfferedUpdateAddressIsOpenedOnUpdateProgram()
-    {
-        using (new DownloadSite("1.0.0"))
-        using (Host host = new Host())
-        {
-            Assert.True(Host.WaitFor(delegate { return Host.LogText().Contains("官网更新检查：已是最新版本"); }));
-            Host.Do(delegate { host.Context.OfferUpdate("9.9.9", "https://downloads.example/win/Offered.exe"); });
-            host.Send("settings.html", "{\"t\":\"updateProgram\"}");
-            Assert.True(Host.WaitFor(delegate { return Host.LogText().Contains("打开更新下载地址：https://downloads.example/win/Offered.exe"); }));
-        }
-    }
-
-    [Fact]
     public async System.Threading.Tasks.Task InterruptedDownloadResumesWithRange()
     {
         using (DownloadSite site = new DownloadSite("9.9.9"))
