@@ -1,4 +1,3 @@
-using System;
 using System.Reflection;
 
 // 构建时写进程序集的配置（同名的构建属性或环境变量）；运行时不可更改。

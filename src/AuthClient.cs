@@ -7,8 +7,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Windows.Services.Store;
-using System.Linq;
 
 internal sealed class AuthClient
 {

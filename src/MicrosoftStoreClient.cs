@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Runtime.InteropServices;
-using System.Security.Authentication;
 using System.Threading.Tasks;
 using Windows.ApplicationModel;
 using Windows.Services.Store;

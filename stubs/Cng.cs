@@ -1,7 +1,6 @@
 // Stand-in for Windows CNG (CngKey, ECDsaCng), which Mono on Linux does not implement.
 // Only what EntitlementStore calls: import of an ECC public blob (ECS1, P-256) and an
 // ECDSA P-256 check of a hash against a 64-byte r||s signature, done by BouncyCastle.
-using System;
 using Org.BouncyCastle.Asn1.X9;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using Microsoft.Win32;
 
 // 检查这次登录后开机自启有没有运行
 internal static class AutoStartCheck
