@@ -709,7 +709,7 @@ class HostContext : ApplicationContext
             byte[] bytes = Convert.FromBase64String(comma >= 0 ? png.Substring(comma + 1) : png);
             String dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), RunName);
             Directory.CreateDirectory(dir);
-            String path = Path.Combine(dir, "Lanvetor " + DateTime.Now.ToString("yyyy-MM-dd HHmmss") + ".png");
+            String path = Path.Combine(dir, RunName + " " + DateTime.Now.ToString("yyyy-MM-dd HHmmss") + ".png");
             File.WriteAllBytes(path, bytes);
             lastShare = path;
             try
@@ -758,7 +758,7 @@ class HostContext : ApplicationContext
             byte[] bytes = Convert.FromBase64String(comma >= 0 ? video.Substring(comma + 1) : video);
             String dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), RunName);
             Directory.CreateDirectory(dir);
-            String name = "Lanvetor " + DateTime.Now.ToString("yyyy-MM-dd HHmmss") + (mime == "video/webm" ? ".webm" : ".mp4");
+            String name = RunName + " " + DateTime.Now.ToString("yyyy-MM-dd HHmmss") + (mime == "video/webm" ? ".webm" : ".mp4");
             String path = Path.Combine(dir, name);
             File.WriteAllBytes(path, bytes);
             lastShare = path;
@@ -811,7 +811,7 @@ class HostContext : ApplicationContext
 
     private static String AutoStartShortcutPath
     {
-        get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup), "Lanvetor.lnk"); }
+        get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup), RunName + ".lnk"); }
     }
 
     private static Object OpenAutoStartShortcut()

@@ -29,7 +29,7 @@ internal static class Rename
         catch (Exception e) { Log.Write("改名：搬数据目录失败：" + e.Message); }
         try
         {
-            using (RegistryKey run = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run", true))
+            using (RegistryKey run = Registry.CurrentUser.OpenSubKey(HostContext.RunKey, true))
             {
                 if (run != null && run.GetValue(OldName) != null)
                 {
