@@ -549,16 +549,16 @@ internal sealed class AuthClient
         if (baseUri == null) throw new AuthException("auth_not_configured");
         try
         {
-            using (var http = new HttpRequestMessage(new HttpMethod(method), new Uri(baseUri, path)))
+            using (var request = new HttpRequestMessage(new HttpMethod(method), new Uri(baseUri, path)))
             {
                 if (authenticated)
                 {
                     if (sessionToken == null) throw new AuthException("session_expired");
-                    http.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", sessionToken);
-                    http.Headers.Add("X-Deskland-Device-Id", EntitlementStore.DeviceId);
+                    request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", sessionToken);
+                    request.Headers.Add("X-Deskland-Device-Id", EntitlementStore.DeviceId);
                 }
-                if (body != null) http.Content = new StringContent(Json.Stringify(body), Encoding.UTF8, "application/json");
-                using (var response = await this.http.SendAsync(http))
+                if (body != null) request.Content = new StringContent(Json.Stringify(body), Encoding.UTF8, "application/json");
+                using (var response = await http.SendAsync(request))
                 {
                     string content = await response.Content.ReadAsStringAsync();
                     int status = (int)response.StatusCode;
