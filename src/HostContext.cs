@@ -303,7 +303,7 @@ class HostContext : ApplicationContext
         }
     }
 
-    private void OnStoreUpdateProgress(String stage, double progress)
+    private void OnUpdateProgress(String stage, double progress)
     {
         ui.Post(delegate(Object ignored)
         {
@@ -331,7 +331,7 @@ class HostContext : ApplicationContext
         PostUpdateState();
         try
         {
-            StoreUpdateResult result = await MicrosoftStoreClient.DownloadAndInstallUpdates(OnStoreUpdateProgress);
+            StoreUpdateResult result = await MicrosoftStoreClient.DownloadAndInstallUpdates(OnUpdateProgress);
             if (result.State == "none")
             {
                 updateVersion = null;
@@ -382,7 +382,7 @@ class HostContext : ApplicationContext
         PostUpdateState();
         try
         {
-            String installer = await WebsiteUpdateClient.Download(websiteUpdate, OnStoreUpdateProgress);
+            String installer = await WebsiteUpdateClient.Download(websiteUpdate, OnUpdateProgress);
             if (exiting) return;
             updateStatus = "installing";
             updateProgress = -1;
