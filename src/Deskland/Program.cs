@@ -39,21 +39,21 @@ internal static class Program
         AppDomain.CurrentDomain.UnhandledException += delegate(object s, UnhandledExceptionEventArgs e) { Log.Write("致命异常：" + e.ExceptionObject); };
 
         string root = AppDomain.CurrentDomain.BaseDirectory;
-        string src = System.IO.Path.GetFullPath(System.IO.Path.Combine(root, "..\\..\\prototype"));
+        string pageDir = System.IO.Path.GetFullPath(System.IO.Path.Combine(root, "..\\..\\prototype"));
         string attach = Environment.OSVersion.Version.Build >= 26100 ? "progman" : "legacy";   // Win11 24H2+ 默认直挂 Progman
-        bool verbose = true;
+        bool showSettings = true;
         foreach (string a in args)
         {
             if (a == "--legacy")      attach = "legacy";    // 保底：回到把内容挂在 WorkerW 下
             else if (a == "--progman") attach = "progman";   // 等同默认，便于显式指定
             else if (a == "--defview") attach = "defview";
-            else if (a == "--autostart") verbose = false;    // 开机自启不弹进度窗
-            else if (!a.StartsWith("--")) src = a;
+            else if (a == "--autostart") showSettings = false;   // 开机自启不弹设置窗口
+            else if (!a.StartsWith("--")) pageDir = a;
         }
         WallpaperForm.AttachMode = attach;
         Log.Write("桌面挂载方式：" + attach);
 
-        HostContext ctx = new HostContext(src, verbose);
+        HostContext ctx = new HostContext(pageDir, showSettings);
         Application.Run(ctx);
         GC.KeepAlive(mtx);
     }
