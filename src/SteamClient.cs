@@ -56,7 +56,7 @@ internal static class SteamClient {
             callback.Dispose();
             callback = null;
             SteamTicketResources owner = new SteamTicketResources(handle);
-            return new SteamAuthTicket(ticket, new Action(owner.Release));
+            return new SteamAuthTicket(ticket, owner.Release);
         } catch (PlatformException) {
             Release(handle, initialized);
             if (callback != null) callback.Dispose();

@@ -9,7 +9,7 @@ internal static class Rename
 
     public static void Migrate()
     {
-        string old = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), OldName);
+        string old = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), OldName);
         try
         {
             if (Directory.Exists(old) && !Directory.Exists(Log.DataDir))
