@@ -12,7 +12,8 @@ public class SettingsTests
         Assert.True(Host.WaitFor(delegate
         {
             string auth = Host.LastTo("settings.html", "authState");
-            return auth != null && auth.Contains("\"publicConfigLoading\":false") && !auth.Contains("\"publicConfigLoaded\":false,\"publicConfigLoading\":false,\"publicConfigError\":\"\"");
+            string update = Host.LastTo("settings.html", "updateState");
+            return update != null && !update.Contains("\"status\":\"checking\"") && auth != null && auth.Contains("\"publicConfigLoading\":false") && !auth.Contains("\"publicConfigLoaded\":false,\"publicConfigLoading\":false,\"publicConfigError\":\"\"");
         }));
         return host;
     }
